@@ -1,0 +1,8 @@
+namespace RemoteRepair.Shell {
+
+    /// <summary>
+    /// App
+    /// </summary>
+    public partial class App : System.Windows.Application {
+    }
+}
