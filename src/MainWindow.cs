@@ -6,20 +6,18 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Threading;
 
 namespace RemoteRepair.Shell;
 
-public partial class MainWindow : Window, IComponentConnector
+public partial class MainWindow : Window
 {
   private readonly HttpClient http = new();
   private readonly string readyPath;
