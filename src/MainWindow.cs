@@ -359,7 +359,7 @@ public partial class MainWindow : Window
     await PostAndRefreshAsync("/api/connect", new { confirmed = true }, ReconnectButton, "连接中…", "重新生成授权码");
   }
 
-  private async void OnCopyClick(object sender, RoutedEventArgs e)
+  private void OnCopyClick(object sender, RoutedEventArgs e)
   {
     if (string.IsNullOrWhiteSpace(CodeText.Text)) return;
     try { Clipboard.SetText(CodeText.Text); CopyStatus.Text = "授权码已复制到剪贴板"; }
