@@ -385,7 +385,7 @@ public partial class MainWindow : Window
   {
     // Updates are allowed only in the "ready" or "ended" phase, using the phase from the last
     // successful poll.
-    if (GetCurrentPhase() != "ready" && GetCurrentPhase() != "ended")
+    if (currentPhase != "ready" && currentPhase != "ended")
     {
       MessageText.Text = "请先断开当前会话，再安装客户端更新。";
       return;
@@ -426,8 +426,6 @@ public partial class MainWindow : Window
     using var document = JsonDocument.Parse(string.IsNullOrWhiteSpace(text) ? "{}" : text);
     if (!response.IsSuccessStatusCode) throw new InvalidOperationException(GetString(document.RootElement, "error") ?? "操作失败");
   }
-
-  private string GetCurrentPhase() => currentPhase;
 
   private static string PhaseLabel(string phase) => phase switch
   {
